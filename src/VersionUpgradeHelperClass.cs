@@ -219,9 +219,9 @@ namespace UpgradeVersionManager
 
                 if (device == null)
                 {
-                    // With no exact interface match, the whole loop stops. Later nodes are left
-                    // unreplaced as well.
-                    break;
+                    // With no exact interface match, this node is left as it is. Later nodes are
+                    // still replaced.
+                    continue;
                 }
                 codesysInterface.ReplaceDevice(device.DeviceIdentification, node.ObjectGuid);
             }
@@ -277,11 +277,11 @@ namespace UpgradeVersionManager
             {
                 libraryManagerObject.Remove(placeholderLibrary);
                 int startIndexValue = placeholderName.IndexOf(IxvotoName, StringComparison.Ordinal);
-                // Removes exactly nine characters where the vendor name starts, one more than its
-                // eight letters, so a trailing separator such as an underscore goes with it. If
+                // Removes the vendor name where it starts and one more character, so a trailing
+                // separator such as an underscore goes with it. If
                 // the name is absent, IndexOf returns -1 and Remove throws. After the first loop
                 // pass the name is already gone, so a second matching placeholder hits that case.
-                placeholderName = placeholderName.Remove(startIndexValue, 9);
+                placeholderName = placeholderName.Remove(startIndexValue, IxvotoName.Length + 1);
                 var replacementPlaceholder = libraryManagerObject.CreatePlaceholderLibManItem(placeholderName, newPlaceholderResolution, -1);
                 libraryManagerObject.Add(replacementPlaceholder);
             }
@@ -296,10 +296,10 @@ namespace UpgradeVersionManager
                 var placeholder = item;
                 string placeholderName = placeholder.Name.TrimStart('#');
                 int startIndexValue = placeholderName.IndexOf(IxvotoName, StringComparison.Ordinal);
-                // Same nine-character cut as in the replace step: the vendor name plus one
+                // Same cut as in the replace step: the vendor name plus one
                 // following character. A placeholder whose name lacks the vendor name makes
                 // IndexOf return -1 and Remove throw.
-                placeholderName = placeholderName.Remove(startIndexValue, 9);
+                placeholderName = placeholderName.Remove(startIndexValue, IxvotoName.Length + 1);
 
                 // Finds the managers that still hold a placeholder with the trimmed name.
                 var libraryManagers = from libManagers in LibraryManagers
