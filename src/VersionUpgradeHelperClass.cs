@@ -71,11 +71,11 @@ namespace UpgradeVersionManager
         {
             var libraryManager = codesysInterface.CreateLibraryManager();
 
-            var params1 = libraryManager.GetAllLibraries(true);
+            var installedLibraries = libraryManager.GetAllLibraries(true);
 
             // Company names that hold both the new vendor name and the old one are dropped, so
             // only the newer brand's libraries are offered.
-            var libraries = from lib in params1 where lib.Company.Contains(Resources.EvritorName) && !lib.Company.Contains(IxvotoName) select lib.DisplayName;
+            var libraries = from lib in installedLibraries where lib.Company.Contains(Resources.EvritorName) && !lib.Company.Contains(IxvotoName) select lib.DisplayName;
 
             return libraries;
         }
@@ -158,13 +158,13 @@ namespace UpgradeVersionManager
                         select codesysInterface.GetObject(stub.ObjectGuid, false).Object;
 
                 // The foreach cast throws if a manager object does not implement ILibManObject5.
-                foreach (ILibManObject5 employee in libraryManagerModules)
+                foreach (ILibManObject5 libraryManager in libraryManagerModules)
                 {
-                    var placeholderReferences = employee.GetAllLibraries(false).OfType<IPlaceholderLibManItem>();
+                    var placeholderReferences = libraryManager.GetAllLibraries(false).OfType<IPlaceholderLibManItem>();
 
-                    List<IPlaceholderLibManItem> placeholders2 = placeholderReferences.Where(lib => lib.Name.Contains(oldPlaceholder)).ToList();
-                    if (placeholders2.Count <= 0) continue;
-                    Guid temp = employee.MetaObject.ObjectGuid;
+                    List<IPlaceholderLibManItem> matchingPlaceholders = placeholderReferences.Where(lib => lib.Name.Contains(oldPlaceholder)).ToList();
+                    if (matchingPlaceholders.Count <= 0) continue;
+                    Guid temp = libraryManager.MetaObject.ObjectGuid;
                     RedirectPlaceholderResolution(oldPlaceholder, newPlaceholder, temp);
                 }
             }
@@ -231,7 +231,7 @@ namespace UpgradeVersionManager
 
         private void RemoveAndReplacePlaceholder(List<IPlaceholderLibManItem> placeholders, string newResolution)
         {
-            var replacedResolutions = from placeholderAndLibraryManagers in
+            var placeholdersInManagers = from placeholderAndLibraryManagers in
                                           from placeholder in placeholders
                                           select new
                                           {
@@ -244,12 +244,12 @@ namespace UpgradeVersionManager
                                       from libraryManager in placeholderAndLibraryManagers.libraryManagerList
                                       select new { libraryManager, placeholderAndLibraryManagers.placeholder };
 
-            var libsWithPlaceholders = from d in replacedResolutions
-                                       where ReplacePlaceholderWithNewPlaceholder(newResolution, d.libraryManager, d.placeholder)
-                                       select d.placeholder;
+            var placeholdersNotReplaced = from placeholderInManager in placeholdersInManagers
+                                          where ReplacePlaceholderWithNewPlaceholder(newResolution, placeholderInManager.libraryManager, placeholderInManager.placeholder)
+                                          select placeholderInManager.placeholder;
 
             // Nothing was replaced by the results
-            if (libsWithPlaceholders.Any()) return;
+            if (placeholdersNotReplaced.Any()) return;
 
             CheckResolutionIsCorrect(placeholders, newResolution);
         }
@@ -302,13 +302,13 @@ namespace UpgradeVersionManager
                 placeholderName = placeholderName.Remove(startIndexValue, IxvotoName.Length + 1);
 
                 // Finds the managers that still hold a placeholder with the trimmed name.
-                var libraryManagers = from libManagers in LibraryManagers
-                                      where !(from place in libManagers.GetAllLibraries(false).OfType<IPlaceholderLibManItem>()
+                var libraryManagers = from libManager in LibraryManagers
+                                      where !(from place in libManager.GetAllLibraries(false).OfType<IPlaceholderLibManItem>()
                                               where place.Name.Contains(placeholderName)
                                               select place).Count().Equals(0)
-                                      select libManagers;
+                                      select libManager;
 
-                var placeholdersCorrectResolution = from librariesWithPlaceholder in
+                var managersWithUnresolvedPlaceholder = from librariesWithPlaceholder in
                                                         from libraryManager in libraryManagers
                                                         let placeholderLibManItem = (from libPlace in libraryManager.GetAllLibraries(false).OfType<IPlaceholderLibManItem>()
                                                                                      where libPlace.Name.Contains(placeholderName)
@@ -317,7 +317,7 @@ namespace UpgradeVersionManager
                                                     where librariesWithPlaceholder.placeholder != null && librariesWithPlaceholder.placeholder.EffectiveResolution == null
                                                     select librariesWithPlaceholder.libraryManager.MetaObject.ObjectGuid;
 
-                foreach (var identifier in placeholdersCorrectResolution)
+                foreach (var identifier in managersWithUnresolvedPlaceholder)
                 {
                     RedirectPlaceholderResolution(placeholderName, newResolution, identifier);
                 }
@@ -389,7 +389,7 @@ namespace UpgradeVersionManager
         {
             var tree = codesysInterface.DevicesNavigatorControl;
             if (tree == null) return Guid.Empty;
-            var node = tree.AllSVNodes.FirstOrDefault(node1 => node1.ObjectGuid == libraryManagerId);
+            var node = tree.AllSVNodes.FirstOrDefault(treeNode => treeNode.ObjectGuid == libraryManagerId);
             // Climbs parent links until it reaches an application node or runs out of ancestors.
             // If the manager's node is not in the tree at all, the result is Guid.Empty.
             while (node != null && !typeof(IApplicationObject).IsAssignableFrom(node.ObjectType))
