@@ -116,8 +116,7 @@ namespace UpgradeVersionManager
 
         public void UpgradeLibrary(string oldLibraryName, string newLibraryName)
         {
-            IEnumerable<ILibManObject> libraryManagers = LibraryManagers;
-            foreach (var libMan in libraryManagers)
+            foreach (var libMan in LibraryManagers)
             {
                 var libs = from lib in libMan.GetAllLibraries(false) where lib.Name == oldLibraryName select lib;
                 foreach (var lib in libs)
@@ -164,8 +163,7 @@ namespace UpgradeVersionManager
 
                     List<IPlaceholderLibManItem> matchingPlaceholders = placeholderReferences.Where(lib => lib.Name.Contains(oldPlaceholder)).ToList();
                     if (matchingPlaceholders.Count <= 0) continue;
-                    Guid temp = libraryManager.MetaObject.ObjectGuid;
-                    RedirectPlaceholderResolution(oldPlaceholder, newPlaceholder, temp);
+                    RedirectPlaceholderResolution(oldPlaceholder, newPlaceholder, libraryManager.MetaObject.ObjectGuid);
                 }
             }
         }
@@ -291,9 +289,8 @@ namespace UpgradeVersionManager
 
         private void CheckResolutionIsCorrect(IEnumerable<IPlaceholderLibManItem> placeholders, string newResolution)
         {
-            foreach (var item in placeholders)
+            foreach (var placeholder in placeholders)
             {
-                var placeholder = item;
                 string placeholderName = placeholder.Name.TrimStart('#');
                 int startIndexValue = placeholderName.IndexOf(IxvotoName, StringComparison.Ordinal);
                 // Same cut as in the replace step: the vendor name plus one
