@@ -140,9 +140,9 @@ namespace UpgradeVersionManager
             // matches the old placeholder are replaced directly. Otherwise the old placeholder is
             // handled through a resolution redirect in every manager that references it.
             var placeholderList = placeholders.Where(ph => ph.Name.Contains(IxvotoName)).ToList();
-            // DefaultResolution is not null-checked here. A vendor-named placeholder with no
+            // A placeholder with no default resolution is passed over, as Contains on a null
             // default resolution throws.
-            placeholderList = placeholderList.Where(libItem => libItem.DefaultResolution.Contains(oldPlaceholder)).ToList();
+            placeholderList = placeholderList.Where(libItem => libItem.DefaultResolution != null && libItem.DefaultResolution.Contains(oldPlaceholder)).ToList();
             if (placeholderList.Count > 0)
             {
                 // Placeholder is directly referenced in a library somewhere
@@ -156,8 +156,8 @@ namespace UpgradeVersionManager
                         where typeof(ILibManObject).IsAssignableFrom(stub.ObjectType)
                         select codesysInterface.GetObject(stub.ObjectGuid, false).Object;
 
-                // The foreach cast throws if a manager object does not implement ILibManObject5.
-                foreach (ILibManObject5 libraryManager in libraryManagerModules)
+                // Manager objects that do not implement ILibManObject5 are passed over.
+                foreach (ILibManObject5 libraryManager in libraryManagerModules.OfType<ILibManObject5>())
                 {
                     var placeholderReferences = libraryManager.GetAllLibraries(false).OfType<IPlaceholderLibManItem>();
 
@@ -247,7 +247,7 @@ namespace UpgradeVersionManager
                                           select placeholderInManager.placeholder;
 
             // Nothing was replaced by the results
-            if (placeholdersNotReplaced.Any()) return;
+            if (placeholdersNotReplaced.ToList().Count > 0) return;
 
             CheckResolutionIsCorrect(placeholders, newResolution);
         }
@@ -328,7 +328,8 @@ namespace UpgradeVersionManager
 
             if (libManager == null)
             {
-                // The object was fetched for writing but is not released on this path.
+                // The object opened for writing is still committed and released so it is not left locked.
+                codesysInterface.CommitAndReleaseObject(metaObject);
                 return;
             }
 

@@ -94,6 +94,7 @@ namespace UpgradeVersionManager.Tests
             project.InstallLibrary("Evritor", "Common, 2.0 (Evritor)");
             var application = project.AddApplication(project.AddDevice("PLC", OldCompany));
             application.Add(application.CreatePlaceholderLibManItem("Ixvoto_Common", "Common, 1.0 (Ixvoto Evritor)", -1));
+            project.ProjectLibraryManager.Add(project.ProjectLibraryManager.CreatePlaceholderLibManItem("Ixvoto_Io", null, -1));
 
             Helper.UpgradePlaceholder("Common, 1.0 (Ixvoto Evritor)", "Common, 2.0 (Evritor)");
 
